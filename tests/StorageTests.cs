@@ -138,6 +138,19 @@ namespace DynamicStorageForge.Tests
         }
 
         [Fact]
+        public void ALoadedEmptyPileKeepsTheLoadEnvelopeUntilItIsUsed()
+        {
+            TestHost.Set("General Settings", "Ore Pile Slots", 20);
+            GameObject pile = Object.Instantiate(PrefabManager.Instance.GetPrefab("DSF_TinOrePile"), new Vector3(0f, 0f, 48f), Quaternion.identity);
+            TestHost.Frames(4);
+            Assert.Equal("10x10", Grid(pile));
+            Assert.Equal("Waiting for positive inventory observation", LastSafetyAction(pile));
+            pile.GetComponent<Container>().Interact(Player.m_localPlayer);
+            Assert.Equal("5x4", Grid(pile));
+            Object.Destroy(pile);
+        }
+
+        [Fact]
         public void StagesShownAndTheCollisionProxyFollowTheFillAndAPreviewShowsThemAll()
         {
             TestHost.Set("Silver Ore Pile (Storage)", "Looks Full At", "10 slots");
