@@ -16,7 +16,6 @@ internal static class Program
     {
         List<BaseUnityPlugin> plugins = Game.Boot(System.Reflection.Assembly.Load("DynamicStorageForge"));
         var placed = new List<GameObject>();
-        Player player = Player.m_localPlayer;
         string line;
         while ((line = Console.ReadLine()) != null)
         {
@@ -24,58 +23,73 @@ internal static class Program
             if (words.Length == 0)
                 continue;
             Console.WriteLine("> " + line);
-            Container container = words.Length > 1 && int.TryParse(words[1], out int number) && number >= 1 && number <= placed.Count
-                ? placed[number - 1].GetComponent<Container>()
-                : null;
-            switch (words[0])
+            try
             {
-                case "pieces":
-                    foreach (GameObject piece in PieceManager.Instance.GetPieceTable(Jotunn.Configs.PieceTables.Hammer).m_pieces)
-                        Console.WriteLine(piece.name + (piece.GetComponent<Piece>().m_icon ? " (icon)" : " (no icon)"));
-                    break;
-                case "place":
-                    placed.Add(player.PlacePiece(PrefabManager.Instance.GetPrefab(words[1]), new Vector3(3f * placed.Count, 0f, 0f)));
-                    Console.WriteLine("placed " + words[1] + " as " + placed.Count);
-                    break;
-                case "put":
-                    ItemData item = player.GiveItem(PrefabManager.Instance.GetPrefab(words[2]), int.Parse(words[3]));
-                    container.GetInventory().MoveItemToThis(player.GetInventory(), item);
-                    Console.WriteLine(words[2] + " x" + words[3] + (player.GetInventory().GetAllItems().Contains(item)
-                        ? " refused: stays with the player"
-                        : " now in " + words[1] + " at (" + item.m_gridPos.x + "," + item.m_gridPos.y + ")"));
-                    break;
-                case "open":
-                    container.Interact(player);
-                    break;
-                case "close":
-                    container.SetInUse(false);
-                    break;
-                case "hover":
-                    Console.WriteLine(container.GetHoverText());
-                    break;
-                case "hoveritem":
-                    Console.WriteLine(UnityEngine.Object.Instantiate(PrefabManager.Instance.GetPrefab(words[1]), new Vector3(0f, 0f, -3f), Quaternion.identity)
-                        .GetComponent<ItemDrop>().GetHoverText());
-                    break;
-                case "key":
-                    EngineLoop.PressKey(Enum.Parse<KeyCode>(words[1]));
-                    break;
-                case "set":
-                    plugins[0].Config[words[1], words[2]].SetSerializedValue(words[3]);
-                    break;
-                case "wait":
-                    for (int frame = 1; frame < float.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture) * 10f; frame++)
-                        EngineLoop.RunFrame(0.1f);
-                    break;
-                case "quit":
-                    plugins.ForEach(plugin => UnityEngine.Object.Destroy(plugin.gameObject));
-                    EngineLoop.RunFrame(0.1f);
-                    return;
-                default:
-                    Console.WriteLine("unknown command: " + words[0]);
-                    break;
+                Run(words, placed, plugins);
             }
+            catch (Exception exception)
+            {
+                Console.WriteLine("cannot do that: " + exception.Message);
+            }
+            if (words[0] == "quit")
+                return;
             EngineLoop.RunFrame(0.1f);
+        }
+    }
+
+    private static void Run(string[] words, List<GameObject> placed, List<BaseUnityPlugin> plugins)
+    {
+        Player player = Player.m_localPlayer;
+        Container container = words.Length > 1 && int.TryParse(words[1], out int number) && number >= 1 && number <= placed.Count
+            ? placed[number - 1].GetComponent<Container>()
+            : null;
+        switch (words[0])
+        {
+            case "pieces":
+                foreach (GameObject piece in PieceManager.Instance.GetPieceTable(Jotunn.Configs.PieceTables.Hammer).m_pieces)
+                    Console.WriteLine(piece.name + (piece.GetComponent<Piece>().m_icon ? " (icon)" : " (no icon)"));
+                break;
+            case "place":
+                placed.Add(player.PlacePiece(PrefabManager.Instance.GetPrefab(words[1]), new Vector3(3f * placed.Count, 0f, 0f)));
+                Console.WriteLine("placed " + words[1] + " as " + placed.Count);
+                break;
+            case "put":
+                ItemData item = player.GiveItem(PrefabManager.Instance.GetPrefab(words[2]), int.Parse(words[3]));
+                container.GetInventory().MoveItemToThis(player.GetInventory(), item);
+                Console.WriteLine(words[2] + " x" + words[3] + (player.GetInventory().GetAllItems().Contains(item)
+                    ? " refused: stays with the player"
+                    : " now in " + words[1] + " at (" + item.m_gridPos.x + "," + item.m_gridPos.y + ")"));
+                break;
+            case "open":
+                container.Interact(player);
+                break;
+            case "close":
+                container.SetInUse(false);
+                break;
+            case "hover":
+                Console.WriteLine(container.GetHoverText());
+                break;
+            case "hoveritem":
+                Console.WriteLine(UnityEngine.Object.Instantiate(PrefabManager.Instance.GetPrefab(words[1]), new Vector3(0f, 0f, -3f), Quaternion.identity)
+                    .GetComponent<ItemDrop>().GetHoverText());
+                break;
+            case "key":
+                EngineLoop.PressKey(Enum.Parse<KeyCode>(words[1]));
+                break;
+            case "set":
+                plugins[0].Config[words[1], words[2]].SetSerializedValue(words[3]);
+                break;
+            case "wait":
+                for (int frame = 1; frame < float.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture) * 10f; frame++)
+                    EngineLoop.RunFrame(0.1f);
+                break;
+            case "quit":
+                plugins.ForEach(plugin => UnityEngine.Object.Destroy(plugin.gameObject));
+                EngineLoop.RunFrame(0.1f);
+                return;
+            default:
+                Console.WriteLine("unknown command: " + words[0]);
+                break;
         }
     }
 }

@@ -98,6 +98,7 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private readonly ConfigFile file;
+        private readonly T defaultValue;
         private T value;
 
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
@@ -106,12 +107,11 @@ namespace BepInEx.Configuration
             Section = section;
             Key = key;
             Description = description;
-            DefaultValue = defaultValue;
+            this.defaultValue = defaultValue;
             value = Accept(defaultValue);
         }
 
         public event EventHandler SettingChanged;
-        public T DefaultValue { get; }
 
         /// <summary>
         /// A new value is clamped into an acceptable range, or falls back to the default when an
@@ -137,7 +137,7 @@ namespace BepInEx.Configuration
             if (acceptable == null)
                 return candidate;
             object clamped = acceptable.Clamp(candidate);
-            return acceptable.IsValid(clamped) ? (T)clamped : DefaultValue;
+            return acceptable.IsValid(clamped) ? (T)clamped : defaultValue;
         }
 
         internal override string GetSerializedValue()

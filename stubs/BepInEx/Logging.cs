@@ -6,18 +6,18 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
+        private readonly string sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            this.sourceName = sourceName;
         }
-
-        public string SourceName { get; }
 
         public void LogDebug(object data) => Write("Debug", data);
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
 
-        private void Write(string level, object data) => Console.WriteLine($"[{level}: {SourceName}] {data}");
+        private void Write(string level, object data) => Console.WriteLine($"[{level}: {sourceName}] {data}");
     }
 }

@@ -2,6 +2,7 @@
 // tables, and the local player.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Piece : MonoBehaviour
@@ -11,6 +12,7 @@ public class Piece : MonoBehaviour
     public Sprite m_icon;
     private long m_creator;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetCreator(long uid) => m_creator = uid;
     public long GetCreator() => m_creator;
 }

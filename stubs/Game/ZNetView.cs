@@ -30,7 +30,6 @@ public class ZDO
     private readonly Dictionary<string, object> values = new Dictionary<string, object>();
     private long m_owner = LocalPeer;
 
-    public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => m_owner == LocalPeer;
 

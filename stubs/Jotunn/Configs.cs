@@ -21,13 +21,11 @@ namespace Jotunn.Configs
         {
             Item = item;
             Amount = amount;
-            AmountPerLevel = amountPerLevel;
             Recover = recover;
         }
 
         public string Item { get; }
         public int Amount { get; }
-        public int AmountPerLevel { get; }
         public bool Recover { get; }
     }
 
@@ -52,14 +50,12 @@ namespace Jotunn.Entities
         public CustomPiece(GameObject customPiece, bool fixReference, PieceConfig pieceConfig)
         {
             PiecePrefab = customPiece;
-            FixReference = fixReference;
             PieceConfig = pieceConfig;
             Piece = customPiece.GetComponent<global::Piece>();
         }
 
         public GameObject PiecePrefab { get; }
         public global::Piece Piece { get; }
-        public bool FixReference { get; }
         public PieceConfig PieceConfig { get; }
     }
 }

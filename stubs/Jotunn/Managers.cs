@@ -2,7 +2,6 @@
 // registration into the game's piece tables, and a renderer stand-in for piece icons.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using BepInEx;
 using Jotunn.Entities;
 using UnityEngine;

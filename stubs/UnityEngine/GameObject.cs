@@ -160,8 +160,6 @@ namespace UnityEngine
                 Lifecycle.RefreshComponent(this);
             }
         }
-
-        public bool isActiveAndEnabled => enabledState;
     }
 
     public class MonoBehaviour : Behaviour

@@ -42,7 +42,6 @@ namespace UnityEngine
 
         public override bool Equals(object other) => base.Equals(other);
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name;
 
         /// <summary>
         /// Takes effect at the end of the current frame.

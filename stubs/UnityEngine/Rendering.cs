@@ -14,13 +14,12 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public int vertexCount => vertexData.Length;
 
-        public Vector3[] vertices
+        internal Vector3[] vertices
         {
-            get => (Vector3[])vertexData.Clone();
             set => vertexData = (Vector3[])value.Clone();
         }
 
-        public void RecalculateBounds()
+        internal void RecalculateBounds()
         {
             if (vertexData.Length == 0)
             {
@@ -201,8 +200,6 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode
     {
         Off = 0,
-        On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3
+        On = 1
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for the game engine (UnityEngine): the transform hierarchy and its math through the
 // whole parent chain.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
