@@ -40,6 +40,11 @@ namespace DynamicStorageForge.Tests
             TestHost.Frames(6);
             Assert.Equal(16, pile.GetComponent<ForgeVisualStack>().stackMeshes.Count);
             Assert.Equal("Coal", zdo.GetString(Key + "Preset"));
+            float[] heights = pile.GetComponent<ForgeVisualStack>().stackMeshes.Select(stage => stage.position.y).ToArray();
+            zdo.Set(Key + "VisualVerticalOffset", 0.33f);
+            TestHost.Frames(6);
+            float[] raised = pile.GetComponent<ForgeVisualStack>().stackMeshes.Select(stage => stage.position.y).ToArray();
+            Assert.All(Enumerable.Range(0, heights.Length), index => Assert.Equal(heights[index] + 0.2f, raised[index], 4));
         }
 
         [Fact]

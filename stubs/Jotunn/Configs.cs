@@ -7,7 +7,7 @@ namespace Jotunn.Configs
 {
     public static class PieceTables
     {
-        public const string Hammer = "_HammerPieceTable";
+        public const string Hammer = "Hammer";
     }
 
     public static class PieceCategories

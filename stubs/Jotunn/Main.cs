@@ -25,15 +25,11 @@ namespace Jotunn.Utils
 {
     public enum CompatibilityLevel
     {
-        NotEnforced,
         EveryoneMustHaveMod
     }
 
     public enum VersionStrictness
     {
-        None,
-        Major,
-        Minor,
         Patch
     }
 

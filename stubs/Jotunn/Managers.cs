@@ -82,7 +82,7 @@ namespace Jotunn.Managers
     public class RenderManager
     {
         public static RenderManager Instance { get; } = new RenderManager();
-        public static readonly Quaternion IsometricRotation = Quaternion.Euler(23f, 51f, 25.8f);
+        public static readonly Quaternion IsometricRotation = Quaternion.Euler(30f, 45f, 0f);
 
         public Sprite Render(RenderRequest renderRequest) => new Sprite(renderRequest.Target.name);
 

@@ -56,9 +56,14 @@ namespace UnityEngine
                     Lifecycle.Send(behaviour, "LateUpdate");
             }
 
-            foreach (Object target in pendingDestroy.ToArray())
-                Object.DestroyImmediate(target);
-            pendingDestroy.Clear();
+            // What OnDestroy destroys in turn ends in this frame too.
+            while (pendingDestroy.Count > 0)
+            {
+                Object[] targets = pendingDestroy.ToArray();
+                pendingDestroy.Clear();
+                foreach (Object target in targets)
+                    Object.DestroyImmediate(target);
+            }
             keysDown.Clear();
         }
     }
@@ -151,19 +156,18 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0,
-        R = 114,
-        UpArrow = 273,
-        DownArrow = 274,
-        RightArrow = 275,
-        LeftArrow = 276,
-        RightControl = 305
+        R,
+        UpArrow,
+        DownArrow,
+        RightArrow,
+        LeftArrow,
+        RightControl
     }
 
     public enum HideFlags
     {
-        None = 0,
-        HideAndDontSave = 61
+        None,
+        HideAndDontSave
     }
 
     [AttributeUsage(AttributeTargets.Field)]

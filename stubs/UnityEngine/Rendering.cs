@@ -104,8 +104,8 @@ namespace UnityEngine
 
     public enum MaterialGlobalIlluminationFlags
     {
-        None = 0,
-        RealtimeEmissive = 1
+        None,
+        RealtimeEmissive
     }
 
     /// <summary>
@@ -154,7 +154,7 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        public static Texture2D whiteTexture { get; } = new Texture2D { name = "UnityWhite" };
+        public static Texture2D whiteTexture { get; } = new Texture2D { name = "white" };
     }
 
     public sealed class Sprite : Object
@@ -199,7 +199,7 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode
     {
-        Off = 0,
-        On = 1
+        Off,
+        On
     }
 }
