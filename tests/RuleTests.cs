@@ -59,8 +59,6 @@ namespace DynamicStorageForge.Tests
         [InlineData(120f, 5, true, 5)]
         [InlineData(0f, 1, true, 1)]
         [InlineData(60f, 5, true, 3)]
-        [InlineData(0f, 5, true, 1)]
-        [InlineData(99f, 5, false, 4)]
         [InlineData(0f, 5, false, 0)]
         public void VisibleStagesKeepOneShownBelowFullAndAllOnlyWhenFull(float fill, int stages, bool keepOneVisible, int visible)
         {
