@@ -62,9 +62,6 @@ namespace DynamicStorageForge.Tests
             AccessTools.Method(typeof(Piece), nameof(Piece.SetCreator))
         };
 
-        internal static int LogMark => Output.GetStringBuilder().Length;
-        internal static string LogSince(int mark) => Output.GetStringBuilder().ToString(mark, LogMark - mark);
-
         internal static void Frames(int count)
         {
             for (int frame = 0; frame < count; frame++)
