@@ -32,12 +32,8 @@ namespace BepInEx.Configuration
             ConfigEntry<T> entry = entries.OfType<ConfigEntry<T>>().FirstOrDefault(bound => bound.Section == section && bound.Key == key);
             if (entry != null)
                 return entry;
-            entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
-            if (orphaned.TryGetValue((section, key), out string saved))
-            {
-                entry.SetSerializedValue(saved);
-                orphaned.Remove((section, key));
-            }
+            orphaned.Remove((section, key), out string saved);
+            entry = new ConfigEntry<T>(this, section, key, defaultValue, saved, configDescription);
             entries.Add(entry);
             Save();
             return entry;
@@ -101,14 +97,17 @@ namespace BepInEx.Configuration
         private readonly T defaultValue;
         private T value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
+        /// <summary>
+        /// Takes the saved text when it parses, else the default, by the same rule as Value.
+        /// </summary>
+        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string saved, ConfigDescription description)
         {
             this.file = file;
             Section = section;
             Key = key;
             Description = description;
             this.defaultValue = defaultValue;
-            value = Accept(defaultValue);
+            value = Accept(saved != null && TryParse(saved, out T parsed) ? parsed : defaultValue);
         }
 
         public event EventHandler SettingChanged;
@@ -147,12 +146,21 @@ namespace BepInEx.Configuration
 
         public override void SetSerializedValue(string text)
         {
+            if (TryParse(text, out T parsed))
+                Value = parsed;
+        }
+
+        private static bool TryParse(string text, out T parsed)
+        {
             try
             {
-                Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+                parsed = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+                return true;
             }
             catch (Exception exception) when (exception is FormatException || exception is OverflowException || exception is InvalidCastException)
             {
+                parsed = default;
+                return false;
             }
         }
     }
