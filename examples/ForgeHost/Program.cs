@@ -55,10 +55,13 @@ internal static class Program
                 break;
             case "put":
                 ItemData item = player.GiveItem(PrefabManager.Instance.GetPrefab(words[2]), int.Parse(words[3]));
+                int count = item.m_stack;
                 container.GetInventory().MoveItemToThis(player.GetInventory(), item);
-                Console.WriteLine(words[2] + " x" + words[3] + (player.GetInventory().GetAllItems().Contains(item)
+                // A stack that tops up the pile's stacks of the item ends in the last of them.
+                Vector2i cell = container.GetInventory().GetAllItems().LastOrDefault(stored => stored.m_shared.m_name == item.m_shared.m_name)?.m_gridPos ?? default;
+                Console.WriteLine(words[2] + " x" + count + (player.GetInventory().GetAllItems().Contains(item)
                     ? " refused: stays with the player"
-                    : " now in " + words[1] + " at (" + item.m_gridPos.x + "," + item.m_gridPos.y + ")"));
+                    : " now in " + words[1] + " at (" + cell.x + "," + cell.y + ")"));
                 break;
             case "open":
                 container.Interact(player);

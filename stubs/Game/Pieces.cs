@@ -2,6 +2,7 @@
 // tables, and the local player.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -68,13 +69,14 @@ public class Player : MonoBehaviour
     }
 
     /// <summary>
-    /// Gives the player one stack of the item; null when it does not fit.
+    /// Gives the player the item, topping up the stacks they hold first; returns the last stack of
+    /// it that the player holds, or null when it does not fit.
     /// </summary>
     public ItemDrop.ItemData GiveItem(GameObject prefab, int amount)
     {
         ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
         item.m_dropPrefab = prefab;
         item.m_stack = amount;
-        return m_inventory.AddItem(item) ? item : null;
+        return m_inventory.AddItem(item) ? m_inventory.GetAllItems().Last(held => held.m_shared.m_name == item.m_shared.m_name) : null;
     }
 }
