@@ -150,7 +150,7 @@ namespace DynamicStorageForge
             }
 
             if (!isBar)
-                model = config.Bind(section, "Model", defaultPreset.Model, new ConfigDescription(
+                model = config.Bind(section, "Model", ModelSources.ContainsKey(read("Model") ?? string.Empty) ? read("Model") : defaultPreset.Model, new ConfigDescription(
                     "Actual item model repeated through the selected pile layout for the next placement.",
                     new AcceptableValueList<string>(ModelSources.Keys.ToArray()), new ConfigurationManagerAttributes { Order = 60, IsAdvanced = true }));
 
@@ -185,7 +185,7 @@ namespace DynamicStorageForge
 
             List<string> materials = new List<string> { isBar ? "Default" : AppearanceSettings.ModelDefaultMaterial };
             materials.AddRange(MaterialSources.Keys);
-            material = config.Bind(section, "Material", isBar ? "Default" : defaultPreset.Material, new ConfigDescription(
+            material = config.Bind(section, "Material", materials.Contains(read("Material")) ? read("Material") : isBar ? "Default" : defaultPreset.Material, new ConfigDescription(
                 isBar ? "Vanilla material for the next placement. Default keeps the stack's native material." : "Material override for the next placement. Model Default uses the native material of whichever Model is selected.",
                 new AcceptableValueList<string>(materials.ToArray()), new ConfigurationManagerAttributes { Order = 40, IsAdvanced = true }));
             // "Default" was the old pile material name; it is read from the file because Bind
@@ -219,7 +219,9 @@ namespace DynamicStorageForge
             string finishSource = read("Finish");
             finish = config.Bind(section, "Finish", isBar ? "As Material" : defaultPreset.Finish, new ConfigDescription("Advanced material finish for the visible models. Matte/Satin/Glossy adjust smoothness; Metallic and Polished Metal also force a metallic response. Debug Emissive is an intentionally extreme bright test used to verify that finish changes are reaching the rendered model.", new AcceptableValueList<string>("As Material", "Matte", "Satin", "Glossy", "Metallic", "Polished Metal", "Debug Emissive"),
                 new ConfigurationManagerAttributes { Order = 30, IsAdvanced = true }));
-            // "Original" and "Shiny" are old finish names mapped onto the current list.
+            // A finish from the current list carries over like the other keys; "Original" and
+            // "Shiny" are old finish names mapped onto the current list.
+            if (finish.Description.AcceptableValues.IsValid(finishSource)) finish.Value = finishSource;
             if (finishSource == "Original") finish.Value = "As Material";
             if (finishSource == "Shiny") finish.Value = "Glossy";
             if (!isBar)

@@ -64,12 +64,16 @@ namespace DynamicStorageForge.Tests
         public void OldAppearanceKeysSectionsAndValueNamesCarryOver()
         {
             string config = TestHost.ConfigAtBoot;
-            // [Scrap Iron Pile (Storage)] is the old section of the Iron Scrap pile.
+            // [Scrap Iron Pile (Storage)] and [Scrap Bronze Pile (Storage)] are the old sections of the
+            // Iron and Bronze Scrap piles.
             Assert.Equal("Flint - Experimental", TestHost.Saved(config, "Iron Scrap Pile (Storage)", "Layout"));
             Assert.Equal("1.5", TestHost.Saved(config, "Iron Scrap Pile (Storage)", "Layout Scale"));
             Assert.Equal("Glossy", TestHost.Saved(config, "Iron Scrap Pile (Storage)", "Finish"));
             Assert.Equal("Model Default", TestHost.Saved(config, "Iron Scrap Pile (Storage)", "Material"));
             Assert.Equal("Custom", TestHost.Saved(config, "Iron Scrap Pile (Storage)", "Preset"));
+            Assert.Equal("Copper Ore", TestHost.Saved(config, "Bronze Scrap Pile (Storage)", "Model"));
+            Assert.Equal("Iron Ore", TestHost.Saved(config, "Bronze Scrap Pile (Storage)", "Material"));
+            Assert.Equal("Matte", TestHost.Saved(config, "Bronze Scrap Pile (Storage)", "Finish"));
             Assert.Equal("Parallel Rows", TestHost.Saved(config, "Tin Stack (Storage)", "Bar Arrangement"));
             Assert.Equal("3", TestHost.Saved(config, "Tin Stack (Storage)", "Bars Across"));
             Assert.Equal("4", TestHost.Saved(config, "Tin Stack (Storage)", "Layers High"));

@@ -30,6 +30,7 @@ namespace DynamicStorageForge.Tests
             "[Storage Capacity]\nOre Pile Slots = 40\nIngot Stack Fill Based On = Stored Bar Count\n" +
             "[Build Menu]\nShow Forge Build Pieces = false\n" +
             "[Scrap Iron Pile (Storage)]\nMesh Shape = Flint\nSize = 1.5\nFinish = Shiny\nMaterial = Default\n" +
+            "[Scrap Bronze Pile (Storage)]\nModel = Copper Ore\nMaterial = Iron Ore\nFinish = Matte\n" +
             "[Tin Stack (Storage)]\nBar Arrangement = Aligned\nColumns = 3\nRows = 4\n";
 
         private static readonly StringWriter Output = new StringWriter(CultureInfo.InvariantCulture);
