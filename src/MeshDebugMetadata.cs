@@ -1,6 +1,6 @@
 using UnityEngine;
 
-#pragma warning disable CS0618, CS0618
+#pragma warning disable CS0618
 namespace DynamicStorageForge
 {
     /// <summary>
