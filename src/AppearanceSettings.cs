@@ -671,7 +671,7 @@ namespace DynamicStorageForge
 
             // The cap is forced into 10..400 whatever the plugin reports, so a zero or huge
             // setting still yields a bounded stack.
-            maxVisualBars = Mathf.Clamp(maxVisualBars, 10, 400);
+            maxVisualBars = Mathf.Clamp(maxVisualBars, 10, DynamicStorageForgePlugin.AbsoluteMaxVisualBarsPerStack);
             while (layers > 1 && CalculateBarVisualCount(arrangement, across, deep, layers) > maxVisualBars) layers--;
 
             int minDeep = (cross || brick) ? 2 : 1;

@@ -94,7 +94,7 @@ namespace DynamicStorageForge
             }
             PrefabManager.OnPrefabsRegistered += OnPrefabsRegistered;
             PieceManager.OnPiecesRegistered += OnPiecesRegistered;
-            Logger.LogInfo("Dynamic Storage Forge Piles 1.0.2 loaded; waiting for prefabs.");
+            Logger.LogInfo($"{PluginName} {PluginVersion} loaded; waiting for prefabs.");
         }
 
         private void BindAppearanceEditorSettings()
@@ -371,7 +371,7 @@ namespace DynamicStorageForge
             if (value == 60) return 60;
             // Unlike NormalizeStorageCapacity, an unknown value maps to 80 here, which
             // GetSafeStorageGrid turns into the 8x10 fallback grid.
-            return 80;
+            return ForgeStorageCapacity.MaximumRecoveryCapacity;
         }
 
         /// <summary>
@@ -1705,8 +1705,8 @@ namespace DynamicStorageForge
             }
             else
             {
-                width = 10;
-                height = 10;
+                width = ForgeStorageCapacity.MigrationEnvelopeWidth;
+                height = ForgeStorageCapacity.MigrationEnvelopeHeight;
             }
             container.m_width = width;
             container.m_height = height;

@@ -766,7 +766,7 @@ namespace DynamicStorageForge
             // The native container grid is currently bounded to eight columns. Once the grid is
             // safe, retaining the highest proven hidden count would leave the build tooltip
             // permanently stale after automatic recovery. Preserve it only while still unsafe.
-            if (width > 0 && width <= 8)
+            if (width > 0 && width <= UiSafeMaximumWidth)
                 lastKnownInaccessibleStacks = 0;
             return lastKnownInaccessibleStacks;
         }

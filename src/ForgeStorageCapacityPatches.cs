@@ -64,8 +64,8 @@ namespace DynamicStorageForge
             if (__instance == null || __instance.GetComponent<ForgeStorageCapacity>() == null) return;
             // Running as a prefix sets the 10x10 size before Awake builds the inventory, so the
             // saved contents load into a large enough grid.
-            __instance.m_width = 10;
-            __instance.m_height = 10;
+            __instance.m_width = ForgeStorageCapacity.MigrationEnvelopeWidth;
+            __instance.m_height = ForgeStorageCapacity.MigrationEnvelopeHeight;
         }
 
         private static void ContainerInteractPrefix(Container __instance)

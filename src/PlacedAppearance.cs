@@ -1732,7 +1732,7 @@ namespace DynamicStorageForge
             {
                 if (string.Equals(shape, "Obsidian", System.StringComparison.Ordinal) ||
                     string.Equals(shape, "Obsidian - Experimental", System.StringComparison.Ordinal))
-                    visualRoot.localPosition += Vector3.up * -0.0508f;
+                    visualRoot.localPosition += Vector3.up * DynamicStorageForgePlugin.ObsidianVisualGroundOffset;
             }
 
             Vector3 layoutScale = layoutSourcePrefab.transform.localScale;
