@@ -41,12 +41,12 @@ internal sealed class AppearanceSnapshot
     internal static string NormalizeTint(string value)
     {
         // Null input is treated as empty, and surrounding whitespace is dropped before parsing.
-        string Clean = (value ?? "").Trim();
+        string clean = (value ?? "").Trim();
         // A leading "#" is added so bare hex such as "ff8800" parses the same as "#ff8800".
-        if (!Clean.StartsWith("#", StringComparison.Ordinal)) Clean = "#" + Clean;
+        if (!clean.StartsWith("#", StringComparison.Ordinal)) clean = "#" + clean;
         // Anything Unity cannot parse falls back to white; valid input is rewritten as upper-case
         // RGB with alpha dropped, so "#ff8800cc" becomes "#FF8800".
-        return UnityEngine.ColorUtility.TryParseHtmlString(Clean, out Color TintColor) ? "#" + UnityEngine.ColorUtility.ToHtmlStringRGB(TintColor) : "#FFFFFF";
+        return UnityEngine.ColorUtility.TryParseHtmlString(clean, out Color tintColor) ? "#" + UnityEngine.ColorUtility.ToHtmlStringRGB(tintColor) : "#FFFFFF";
     }
 
     internal string Preset = "Custom";

@@ -1554,8 +1554,8 @@ namespace DynamicStorageForge
                         Vector3 local = center + Vector3.Scale(extents,
                             new Vector3(x, y, z));
                         Vector3 rootPoint = renderer.transform.TransformPoint(local);
-                        float one = relativeTo.InverseTransformPoint(rootPoint).y;
-                        minimum = Mathf.Min(minimum, one);
+                        float cornerHeight = relativeTo.InverseTransformPoint(rootPoint).y;
+                        minimum = Mathf.Min(minimum, cornerHeight);
                     }
                 }
             }

@@ -126,13 +126,13 @@ public sealed class ForgePileCollisionProxy : MonoBehaviour
         }
         else
         {
-            var gameObject = new GameObject(objectName);
+            var proxyObject = new GameObject(objectName);
             // New proxies start on the pile's own layer; configure methods later switch to the
             // first stage's layer.
-            gameObject.layer = base.gameObject.layer;
-            proxyTransform = gameObject.transform;
+            proxyObject.layer = gameObject.layer;
+            proxyTransform = proxyObject.transform;
             proxyTransform.SetParent(transform, false);
-            proxyCollider = gameObject.AddComponent<BoxCollider>();
+            proxyCollider = proxyObject.AddComponent<BoxCollider>();
         }
 
         proxyTransform.localPosition = Vector3.zero;
@@ -301,7 +301,7 @@ public sealed class ForgePileCollisionProxy : MonoBehaviour
     private bool TryGetVisibleStageBounds(IList<Transform> stages, out List<Bounds> stageBounds, out int layer)
     {
         stageBounds = new List<Bounds>();
-        layer = base.gameObject.layer;
+        layer = gameObject.layer;
         var firstStageFound = false;
         if (stages == null || stages.Count == 0)
         {
@@ -334,7 +334,7 @@ public sealed class ForgePileCollisionProxy : MonoBehaviour
     private bool TryGetVisualBounds(IList<Transform> stages, bool activeOnly, out Bounds result, out int layer)
     {
         result = default;
-        layer = base.gameObject.layer;
+        layer = gameObject.layer;
         var found = false;
         var firstStageFound = false;
         if (stages == null || stages.Count == 0)

@@ -685,8 +685,8 @@ namespace DynamicStorageForge
                 ItemDrop.ItemData item = snapshot.Item;
                 if (item == null || !liveItems.Contains(item))
                     return false;
-                string pieceName = item.m_dropPrefab ? item.m_dropPrefab.name : string.Empty;
-                if (!string.Equals(pieceName, snapshot.PrefabName, StringComparison.Ordinal) ||
+                string prefabName = item.m_dropPrefab ? item.m_dropPrefab.name : string.Empty;
+                if (!string.Equals(prefabName, snapshot.PrefabName, StringComparison.Ordinal) ||
                     item.m_stack != snapshot.Stack ||
                     item.m_quality != snapshot.Quality ||
                     Math.Abs(item.m_durability - snapshot.Durability) > 0.0001f ||

@@ -1287,16 +1287,16 @@ namespace DynamicStorageForge
                 Mathf.Abs(transform.lossyScale.x) > 0.0001f ? source.transform.lossyScale.x / transform.lossyScale.x : 1f,
                 Mathf.Abs(transform.lossyScale.y) > 0.0001f ? source.transform.lossyScale.y / transform.lossyScale.y : 1f,
                 Mathf.Abs(transform.lossyScale.z) > 0.0001f ? source.transform.lossyScale.z / transform.lossyScale.z : 1f);
-            Vector3 mesh3d = Vector3.Scale(mesh.bounds.size, sourceParentRatio);
-            float longest = Mathf.Max(mesh3d.x, Mathf.Max(mesh3d.y, mesh3d.z));
-            float thinnest = Mathf.Min(mesh3d.x, Mathf.Min(mesh3d.y, mesh3d.z));
-            float middle = mesh3d.x + mesh3d.y + mesh3d.z - longest - thinnest;
+            Vector3 meshSize = Vector3.Scale(mesh.bounds.size, sourceParentRatio);
+            float longest = Mathf.Max(meshSize.x, Mathf.Max(meshSize.y, meshSize.z));
+            float thinnest = Mathf.Min(meshSize.x, Mathf.Min(meshSize.y, meshSize.z));
+            float middle = meshSize.x + meshSize.y + meshSize.z - longest - thinnest;
 
             // The source mesh should be lying on its length. If another mesh arrives vertical,
             // spend one twist normalizing it rather than baking that accidental pitch into every bar.
-            Quaternion vanillaLayoutNormalize = mesh3d.y >= mesh3d.x && mesh3d.y >= mesh3d.z
+            Quaternion vanillaLayoutNormalize = meshSize.y >= meshSize.x && meshSize.y >= meshSize.z
                 ? Quaternion.Euler(0f, 0f, -90f)
-                : mesh3d.z >= mesh3d.x
+                : meshSize.z >= meshSize.x
                     ? Quaternion.Euler(0f, 90f, 0f)
                     : Quaternion.identity;
             Quaternion verticalTwist = Quaternion.Euler(0f, 90f, 0f) * vanillaLayoutNormalize;
