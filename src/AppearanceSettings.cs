@@ -209,9 +209,8 @@ namespace DynamicStorageForge
                     new AcceptableValueRange<float>(0.5f, 1.5f), new ConfigurationManagerAttributes { Order = 70 }));
                 modelScale = config.Bind(section, "Model Scale", modelScaleSource,
                     new ConfigDescription("Uniformly scales each repeated item model without changing the pile layout spacing. 1.0 matches that item's native dropped-world size.", new AcceptableValueRange<float>(0.5f, 3f), new ConfigurationManagerAttributes { Order = 50 }));
-                float defaultVisualOffset = defaultPreset.VisualVerticalOffset;
                 // "Visual Y Offset" is the older key name for the same offset.
-                float visualOffsetSource = readFloat("Visual Vertical Offset") ?? readFloat("Visual Y Offset") ?? defaultVisualOffset;
+                float visualOffsetSource = readFloat("Visual Vertical Offset") ?? readFloat("Visual Y Offset") ?? defaultPreset.VisualVerticalOffset;
                 visualVerticalOffset = config.Bind(section, "Visual Vertical Offset", visualOffsetSource, new ConfigDescription(
                     "Moves only the pile visuals vertically after layout/model scaling. Negative values sink floating models; the piece root and container stay in place.",
                     new AcceptableValueRange<float>(-0.5f, 0.5f), new ConfigurationManagerAttributes { Order = 20 }));

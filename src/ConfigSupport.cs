@@ -46,7 +46,7 @@ internal sealed class AppearanceSnapshot
         if (!clean.StartsWith("#", StringComparison.Ordinal)) clean = "#" + clean;
         // Anything Unity cannot parse falls back to white; valid input is rewritten as upper-case
         // RGB with alpha dropped, so "#ff8800cc" becomes "#FF8800".
-        return UnityEngine.ColorUtility.TryParseHtmlString(clean, out Color tintColor) ? "#" + UnityEngine.ColorUtility.ToHtmlStringRGB(tintColor) : "#FFFFFF";
+        return ColorUtility.TryParseHtmlString(clean, out Color tintColor) ? "#" + ColorUtility.ToHtmlStringRGB(tintColor) : "#FFFFFF";
     }
 
     internal string Preset = "Custom";

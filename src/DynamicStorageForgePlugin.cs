@@ -976,7 +976,7 @@ namespace DynamicStorageForge
                     continue;
                 }
 
-                var paths = new System.Collections.Generic.List<Transform>();
+                var paths = new List<Transform>();
                 // The chain from the mesh up to the VFX root, excluding the root itself, is
                 // collected and then rebuilt top-down under targetRoot, so each copy keeps its
                 // full nested offset.
@@ -1724,7 +1724,7 @@ namespace DynamicStorageForge
                 }
             }
 
-            var visualStages = new System.Collections.Generic.List<Transform>();
+            var visualStages = new List<Transform>();
             Transform visualRoot = graphicsRoot ? graphicsRoot : prefab.transform;
             // GetComponentsInChildren is called here without includeInactive, so only active
             // renderers become stages. Renderers disabled earlier stay included because enabled is

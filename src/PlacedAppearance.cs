@@ -675,7 +675,6 @@ namespace DynamicStorageForge
         {
             // Layout falls back to the older Shape key, then to the template's native shape.
             string storedShape = zdo.GetString(Key + "Layout", zdo.GetString(Key + "Shape", NativeShape));
-            string finish = zdo.GetString(Key + "Finish", "As Material");
             string storedModel = zdo.GetString(Key + "Model", DefaultModelName);
             // Legacy shared scale and height feed the defaults for the newer split keys below.
             float scale = Mathf.Clamp(zdo.GetFloat(Key + "Scale", 1f), 0.5f, 3f);
@@ -685,14 +684,13 @@ namespace DynamicStorageForge
             // defaults, so unset keys read the same either way.
             string fillPreset = defaults != null ? defaults.LooksFullAt : (barStack ? "100%" : "Match Storage Capacity");
             string fillBasisPreset = defaults != null ? defaults.FillBasis : "Occupied Slots";
-            string nativeShape = NativeShape;
             int barColumnsStored = Mathf.Clamp(zdo.GetInt(Key + "BarColumns", 2), 1, 12);
             int barRowsStored = Mathf.Clamp(zdo.GetInt(Key + "BarRows", 5), 1, 20);
             int readVersion = zdo.GetInt(Key + "Version", 0);
             AppearanceSnapshot result = new AppearanceSnapshot
             {
                 Preset = barStack ? "Custom" : zdo.GetString(Key + "Preset", "Custom"),
-                Shape = !barStack && shapes.ContainsKey(storedShape) ? storedShape : nativeShape,
+                Shape = !barStack && shapes.ContainsKey(storedShape) ? storedShape : NativeShape,
                 Model = !barStack && AppearanceSettings.ModelSources.ContainsKey(storedModel) ? storedModel : (barStack ? "Default" : DefaultModelName),
                 Material = NormalizeMaterialChoice(zdo.GetString(Key + "Material", barStack ? "Default" : "Model Default"), barStack),
                 // v13 stored one shared scale. Read it as the layout component too.
@@ -702,7 +700,7 @@ namespace DynamicStorageForge
                 ModelScale = barStack ? 1f : Mathf.Clamp(zdo.GetFloat(Key + "ModelScale", scale), 0.5f, 3f),
                 VisualVerticalOffset = barStack ? 0f : Mathf.Clamp(zdo.GetFloat(Key + "VisualVerticalOffset", zdo.GetFloat(Key + "VisualYOffset", 0f)), -0.5f, 0.5f),
                 Tint = AppearanceSnapshot.NormalizeTint(zdo.GetString(Key + "Tint", "#FFFFFF")),
-                Finish = NormalizeFinish(finish),
+                Finish = NormalizeFinish(zdo.GetString(Key + "Finish", "As Material")),
                 BarArrangement = NormalizeBarArrangement(zdo.GetString(Key + "BarArrangement", "Vanilla Cross-Stacked")),
                 BarAcross = barStack ? Mathf.Clamp(zdo.GetInt(Key + "BarAcross", barColumnsStored), 1, 12) : 2,
                 BarDeep = barStack ? Mathf.Clamp(zdo.GetInt(Key + "BarDeep", 2), 1, 12) : 2,
