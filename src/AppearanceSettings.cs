@@ -150,9 +150,12 @@ namespace DynamicStorageForge
             }
 
             if (!isBar)
-                model = config.Bind(section, "Model", ModelSources.ContainsKey(read("Model") ?? string.Empty) ? read("Model") : defaultPreset.Model, new ConfigDescription(
+            {
+                string savedModel = read("Model");
+                model = config.Bind(section, "Model", ModelSources.ContainsKey(savedModel ?? string.Empty) ? savedModel : defaultPreset.Model, new ConfigDescription(
                     "Actual item model repeated through the selected pile layout for the next placement.",
                     new AcceptableValueList<string>(ModelSources.Keys.ToArray()), new ConfigurationManagerAttributes { Order = 60, IsAdvanced = true }));
+            }
 
             if (isBar)
             {
@@ -185,12 +188,13 @@ namespace DynamicStorageForge
 
             List<string> materials = new List<string> { isBar ? "Default" : AppearanceSettings.ModelDefaultMaterial };
             materials.AddRange(MaterialSources.Keys);
-            material = config.Bind(section, "Material", materials.Contains(read("Material")) ? read("Material") : isBar ? "Default" : defaultPreset.Material, new ConfigDescription(
+            string savedMaterial = read("Material");
+            material = config.Bind(section, "Material", materials.Contains(savedMaterial) ? savedMaterial : isBar ? "Default" : defaultPreset.Material, new ConfigDescription(
                 isBar ? "Vanilla material for the next placement. Default keeps the stack's native material." : "Material override for the next placement. Model Default uses the native material of whichever Model is selected.",
                 new AcceptableValueList<string>(materials.ToArray()), new ConfigurationManagerAttributes { Order = 40, IsAdvanced = true }));
             // "Default" was the old pile material name; it is read from the file because Bind
             // would not accept it.
-            if (!isBar && string.Equals(read("Material"), "Default", StringComparison.Ordinal)) material.Value = AppearanceSettings.ModelDefaultMaterial;
+            if (!isBar && string.Equals(savedMaterial, "Default", StringComparison.Ordinal)) material.Value = AppearanceSettings.ModelDefaultMaterial;
             if (!isBar)
             {
                 float sizeSource = readFloat("Size") ?? defaultPreset.LayoutScale;
